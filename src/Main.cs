@@ -361,7 +361,7 @@ public class Main : Script
         
         // Vector perpendicular a la portería (profundidad)
         Vector3 depthVector = new Vector3(
-            (float)Math.Sin(goalAngle),
+            -(float)Math.Sin(goalAngle),
             (float)Math.Cos(goalAngle),
             0
         );
@@ -1698,8 +1698,7 @@ public class Main : Script
         // Verificar que el portero no tenga la pelota y que haya pasado el cooldown
         if (!hasball && (DateTime.Now - lastThrowTime).TotalSeconds > THROW_COOLDOWN)
         {
-            // BlockPermanentEvents is lowered for the duration and restored on both the normal and
-            // the exception path. Any early return between these points skips the restore.
+            // BlockPermanentEvents is lowered for the duration and restored on every path out.
             bool previousBlockState = goalkeeper.BlockPermanentEvents;
             goalkeeper.BlockPermanentEvents = false;
             try
@@ -1863,6 +1862,7 @@ public class Main : Script
                                 // Elegir aleatoriamente si se despeja con mano o pie
                                 bool useHandPass = rnd.Next(0, 2) == 0;
                                 DeliverBall(ball, useHandPass);
+                                goalkeeper.BlockPermanentEvents = previousBlockState;
                                 return; // Terminar aquí, no se realiza ninguna otra acción
                                 
                             case 2:
@@ -2056,8 +2056,8 @@ public class Main : Script
                 
                 // Ajustar la dirección ligeramente
                 playerDirection.Z = verticalForce;
-                // Only X is scaled, so the extra reach depends on the player's world heading.
                 playerDirection.X *= horizontalMultiplier;
+                playerDirection.Y *= horizontalMultiplier;
                 
                 // Aplicar la fuerza como impulso único
                 ClosestBall.ApplyForce(playerDirection * force, new Vector3(), 

@@ -55,7 +55,7 @@ namespace GKFreekickMaster
             // Controles
             var controlItems = new List<UIMenuItem>
             {
-                new UIMenuItem("~y~K: ~w~Charge Shot", "Hold to charge shot power"),
+                new UIMenuItem("~y~X: ~w~Charge Shot", "Hold to charge shot power"),
                 new UIMenuItem("~y~E: ~w~Short Pass", "Performs a short pass"),
                 new UIMenuItem("~y~Q: ~w~Long Pass", "Performs a long pass")
             };
