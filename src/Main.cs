@@ -1934,8 +1934,6 @@ public class Main : Script
                     DeliverBall(ball, useHandPass);
 
                     // Forzar retorno a la posición inicial después de atrapar directamente
-                    ball.Position = goalkeeper.Position + new Vector3(0, 0, 1.0f);
-                    ball.Velocity = Vector3.Zero;
                     ReturnToPosition();
                 }
                 
