@@ -171,7 +171,7 @@ namespace GTA
             {
                 Velocity = toGoal / seconds;
                 Position = goal;
-                Task.Arrive();
+                Task.Set("none");
                 return;
             }
             Heading = World.HeadingOf(toGoal.X, toGoal.Y);
@@ -294,11 +294,6 @@ namespace GTA
                 moveTo = target;
                 moveSpeed = speed;
             }
-        }
-
-        internal void Arrive()
-        {
-            Set("none");
         }
 
         public void PlayAnimation(string dictionary, string animation, float blendInSpeed, int duration, AnimationFlags flags)
