@@ -65,8 +65,9 @@ namespace GTA.Native
             Func<int, int> integer = index => Convert.ToInt32(arguments[index].Value);
             Func<int, float> number = index => Convert.ToSingle(arguments[index].Value);
             Func<int, Vector3> vector = index => new Vector3(number(index), number(index + 1), number(index + 2));
-            Entity entity = arguments.Length > 0 ? World.Entities.Find(found => found.Handle.Equals(arguments[0].Value)) : null;
-            Blip blip = arguments.Length > 0 ? World.Blips.Find(found => found.Handle.Equals(arguments[0].Value)) : null;
+            Func<int, Entity> entityAt = index => World.Entities.Find(found => found.Handle.Equals(arguments[index].Value));
+            Entity entity = entityAt(0);
+            Blip blip = World.Blips.Find(found => found.Handle.Equals(arguments[0].Value));
             switch (hash)
             {
                 case Hash.ADD_BLIP_FOR_ENTITY:
@@ -91,7 +92,7 @@ namespace GTA.Native
                     *(float*)((IntPtr)arguments[3].Value).ToPointer() = 0f;
                     return true;
                 case Hash.ATTACH_ENTITY_TO_ENTITY:
-                    entity.AttachedTo = World.Entities.Find(found => found.Handle == integer(1));
+                    entity.AttachedTo = entityAt(1);
                     entity.AttachOffset = vector(3);
                     return null;
                 case Hash.DETACH_ENTITY:
