@@ -1861,6 +1861,7 @@ public class Main : Script
                                 // Segunda opción: Acción de Deliver directa
                                 // Elegir aleatoriamente si se despeja con mano o pie
                                 bool useHandPass = rnd.Next(0, 2) == 0;
+                                hasball = true;
                                 DeliverBall(ball, useHandPass);
                                 goalkeeper.BlockPermanentEvents = previousBlockState;
                                 return; // Terminar aquí, no se realiza ninguna otra acción

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Windows.Forms;
 using GTA;
 using GTA.Math;
@@ -73,19 +74,21 @@ public class KeeperTests : ModTest
     public void TheKeeperStaysBlockedAfterASlowBallHeDoesNotHold()
     {
         StartMod();
-        CheckGoalkeeperBox(1);
-        // A slow ball is held one time in three only; the other times it is caught and played back.
-        for (int attempt = 0; attempt < 15; attempt++)
+        // One slow ball in three is not held but cleared at once: its catch frame lasts under
+        // 1.5 s, where holding the ball first takes 2.5 s or more.
+        bool clearedAtOnce = false;
+        for (int attempt = 0; attempt < 15 && !clearedAtOnce; attempt++)
         {
             LeaveBall(0f, 13f, 0f, -6f, 0f);
+            int before = Game.GameTime;
             Frames(1);
-            if (Screen().Contains("No hay pelota disponible para el pase"))
-            {
-                break;
-            }
-            Frames(60);
+            clearedAtOnce = Screen().Contains("[shake]") && Game.GameTime - before < 1500;
+            Frames(clearedAtOnce ? 0 : 60);
         }
 
+        Assert.True(clearedAtOnce);
+        Prop ball = Host.Entities.OfType<Prop>().Last();
+        Assert.True(ball.Velocity.Y < -30f, "the ball moves " + ball.Velocity);
         Assert.True(Keeper.BlockPermanentEvents);
     }
 }
