@@ -54,6 +54,9 @@ internal static class Program
                 case "ped":
                     World.CreatePed(new Model("a_m_y_hipster_01"), new Vector3(number(1), number(2), 0f), 0f);
                     break;
+                case "abort":
+                    Host.Abort();
+                    break;
                 case "look":
                     foreach (Entity entity in Host.Entities)
                     {

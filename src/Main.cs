@@ -117,6 +117,7 @@ public class Main : Script
         Tick += OnTick;
         KeyDown += OnKeyDown;
         KeyUp += OnKeyUp;
+        Aborted += (sender, e) => CleanupResources();
         
         createdBalls = new List<Prop>();
         createdGoalkeepers = new List<Ped>();

@@ -66,6 +66,18 @@ public class MenuTests : ModTest
     }
 
     [Fact]
+    public void WhenTheHookStopsTheScriptTheKeeperAndTheBallsGo()
+    {
+        StartMod();
+        SpawnBall();
+
+        Host.Abort();
+
+        Assert.Equal(new Entity[] { Player }, Host.Entities);
+        Assert.Empty(Host.Blips);
+    }
+
+    [Fact]
     public void AControlItemShowsItsHint()
     {
         StartMod();

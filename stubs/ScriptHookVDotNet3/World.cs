@@ -1,7 +1,7 @@
 // Plain stand-in for the game and its script hook (ScriptHookVDotNet3), written from the calls in
 // src/: the world, the game clock, the Script base class, and Host, the hook's own part (create
-// scripts, run frames, pass on keys) that the example and the tests drive. A frame lasts 1/30 s of
-// real time, so the mod's DateTime.Now cooldowns agree with game time.
+// scripts, run frames, pass on keys, stop scripts) that the example and the tests drive. A frame
+// lasts 1/30 s of real time, so the mod's DateTime.Now cooldowns agree with game time.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -92,6 +92,7 @@ namespace GTA
         public event EventHandler Tick;
         public event KeyEventHandler KeyDown;
         public event KeyEventHandler KeyUp;
+        public event EventHandler Aborted;
 
         // The calling script is paused while the world runs frames for ms of real time.
         public static void Wait(int ms)
@@ -110,6 +111,11 @@ namespace GTA
         internal void RaiseKey(bool down, Keys key)
         {
             (down ? KeyDown : KeyUp)?.Invoke(this, new KeyEventArgs(key));
+        }
+
+        internal void RaiseAborted()
+        {
+            Aborted?.Invoke(this, EventArgs.Empty);
         }
     }
 
@@ -168,6 +174,18 @@ namespace GTA
             {
                 script.RaiseKey(false, key);
             }
+        }
+
+        /// <summary>
+        /// Stops the scripts, as the hook does: raises Aborted on each, then drops them.
+        /// </summary>
+        public static void Abort()
+        {
+            foreach (Script script in Scripts.ToList())
+            {
+                script.RaiseAborted();
+            }
+            Scripts.Clear();
         }
 
         /// <summary>
