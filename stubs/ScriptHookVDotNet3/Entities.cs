@@ -259,8 +259,7 @@ namespace GTA
     }
 
     /// <summary>
-    /// A ped's task: one at a time, each replacing the last; a look-at stands beside it. Calls may
-    /// come from the mod's background tasks, hence the lock.
+    /// A ped's task: one at a time, each replacing the last; a look-at stands beside it.
     /// </summary>
     public sealed class TaskInvoker
     {
@@ -271,29 +270,22 @@ namespace GTA
 
         internal void Set(string task, Vector3? moveTo = null, float moveSpeed = 0f)
         {
-            lock (this)
-            {
-                name = task;
-                target = moveTo;
-                speed = moveSpeed;
-            }
+            Host.OnScriptThread();
+            name = task;
+            target = moveTo;
+            speed = moveSpeed;
         }
 
         internal void SetLook(string lookAt)
         {
-            lock (this)
-            {
-                look = lookAt;
-            }
+            Host.OnScriptThread();
+            look = lookAt;
         }
 
         internal void GetMove(out Vector3? moveTo, out float moveSpeed)
         {
-            lock (this)
-            {
-                moveTo = target;
-                moveSpeed = speed;
-            }
+            moveTo = target;
+            moveSpeed = speed;
         }
 
         public void PlayAnimation(string dictionary, string animation, float blendInSpeed, int duration, AnimationFlags flags)
@@ -334,10 +326,7 @@ namespace GTA
 
         public override string ToString()
         {
-            lock (this)
-            {
-                return name + look;
-            }
+            return name + look;
         }
     }
 }

@@ -62,6 +62,7 @@ namespace GTA.Native
 
         private static unsafe object Invoke(Hash hash, InputArgument[] arguments)
         {
+            Host.OnScriptThread();
             Func<int, int> integer = index => Convert.ToInt32(arguments[index].Value);
             Func<int, float> number = index => Convert.ToSingle(arguments[index].Value);
             Func<int, Vector3> vector = index => new Vector3(number(index), number(index + 1), number(index + 2));

@@ -128,6 +128,8 @@ namespace GTA
         internal static long Frames;
         private static readonly HashSet<Keys> justPressed = new HashSet<Keys>();
         private static readonly Stopwatch sinceFrame = Stopwatch.StartNew();
+        // The thread that drives the host, as the game's script thread.
+        private static Thread scriptThread;
 
         static Host()
         {
@@ -143,6 +145,7 @@ namespace GTA
         /// </summary>
         public static void Reset()
         {
+            scriptThread = Thread.CurrentThread;
             Scripts.Clear();
             justPressed.Clear();
             World.Entities.Clear();
@@ -161,6 +164,7 @@ namespace GTA
 
         public static void KeyDown(Keys key)
         {
+            scriptThread = Thread.CurrentThread;
             justPressed.Add(key);
             foreach (Script script in Scripts.ToList())
             {
@@ -170,6 +174,7 @@ namespace GTA
 
         public static void KeyUp(Keys key)
         {
+            scriptThread = Thread.CurrentThread;
             foreach (Script script in Scripts.ToList())
             {
                 script.RaiseKey(false, key);
@@ -181,6 +186,7 @@ namespace GTA
         /// </summary>
         public static void Abort()
         {
+            scriptThread = Thread.CurrentThread;
             foreach (Script script in Scripts.ToList())
             {
                 script.RaiseAborted();
@@ -188,11 +194,21 @@ namespace GTA
             Scripts.Clear();
         }
 
+        // The game serves natives and tasks on the script's own thread, not on background tasks.
+        internal static void OnScriptThread()
+        {
+            if (Thread.CurrentThread != scriptThread)
+            {
+                throw new InvalidOperationException("A native was called off the script thread");
+            }
+        }
+
         /// <summary>
         /// One frame: the world moves, then every script ticks.
         /// </summary>
         public static void Frame()
         {
+            scriptThread = Thread.CurrentThread;
             RunWorld();
             foreach (Script script in Scripts.ToList())
             {
