@@ -259,6 +259,13 @@ public class Main : Script
                 UpdateBallPositionHistory(ball);
             }
 
+            // Animación idle pendiente tras el retorno
+            if (DateTime.Now >= idleAnimationTime)
+            {
+                idleAnimationTime = DateTime.MaxValue;
+                goalkeeper.Task.PlayAnimation("mini@triathlon", "idle_d", 8.0f, -1, AnimationFlags.Loop);
+            }
+
             // Verificar si el portero necesita volver
             UpdateGoalkeeperReturn();
         }
@@ -402,14 +409,22 @@ public class Main : Script
     }
 
     /// <summary>
-    /// Axis-aligned world box: X within ±2 m of the goal, Y from 3.33 m below to 1.67 m above the
-    /// goal. Example: the goal at Y 100 spans Y 96.67–101.67.
+    /// Box in the goal's own axes: 2 m either side of the goal, from 3.33 m in front of it to
+    /// 1.67 m behind. Example: a goal at Y 100 facing south spans Y 96.67–101.67.
     /// </summary>
     private bool IsInGoalArea(Vector3 position)
     {
         // Área alargada junto a la portería
         float width = 4f;     // Ancho de 4 metros
         float length = 5f;    // Largo de 5 metros
+        
+        // Girar la posición alrededor de la portería como si esta mirara al sur
+        float angle = (180f - mainGoal.Rotation) * (float)Math.PI / 180f;
+        Vector3 offset = position - mainGoal.Position;
+        position = mainGoal.Position + new Vector3(
+            offset.X * (float)Math.Cos(angle) - offset.Y * (float)Math.Sin(angle),
+            offset.X * (float)Math.Sin(angle) + offset.Y * (float)Math.Cos(angle),
+            0);
         
         // Verificar si la posición está dentro del área
         float minX = mainGoal.Position.X - (width / 2);
@@ -758,6 +773,8 @@ public class Main : Script
     // Timer para el tiempo de retorno
     private DateTime lastReturnTime = DateTime.MinValue;
     private bool isReturning = false;
+    // Momento de la animación idle pendiente; OnTick la reproduce en el hilo del script
+    private DateTime idleAnimationTime = DateTime.MaxValue;
 
     /// <summary>
     /// Runs every tick: picks the nearest ball within 20 m of the keeper, then runs one branch in
@@ -780,7 +797,9 @@ public class Main : Script
             float distanceToPlayer = Game.Player.Character.Position.DistanceTo(ballPos);
 
             // Determinar si la pelota va hacia la portería
-            bool isGoalBound = Vector3.Dot(ballVel.Normalized, Vector3.WorldNorth) > 0.3f;
+            float goalAngle = mainGoal.Rotation * (float)Math.PI / 180f;
+            Vector3 intoGoal = new Vector3((float)Math.Sin(goalAngle), -(float)Math.Cos(goalAngle), 0);
+            bool isGoalBound = Vector3.Dot(ballVel.Normalized, intoGoal) > 0.3f;
             
             // Comprobar estados de zona
             bool inMainZone = IsInCriticalZone(ballPos) || IsInReactionZone(ballPos);
@@ -853,10 +872,7 @@ public class Main : Script
                     // Si está fuera del área, volver a la posición inicial usando sistema centralizado
                     ReturnToPosition();
                     // Añadir animación de idle después del retorno
-                    Task.Run(async () => {
-                        await Task.Delay(300); // Esperar a que termine el movimiento
-                        goalkeeper.Task.PlayAnimation("mini@triathlon", "idle_d", 8.0f, -1, AnimationFlags.Loop);
-                    });
+                    idleAnimationTime = DateTime.Now.AddMilliseconds(300); // Esperar a que termine el movimiento
                 }
             }
             else if (inAnticipationZone)
@@ -1503,11 +1519,8 @@ public class Main : Script
                 isReturning = true;
                 
                 // Configurar tarea para después del movimiento
-                Task.Run(async () => {
-                    // The idle animation starts 1 s later without waiting for the walk to finish.
-                    await Task.Delay(1000); // Tiempo estimado del movimiento
-                    goalkeeper.Task.PlayAnimation("mini@triathlon", "idle_d", 8.0f, -1, AnimationFlags.Loop);
-                });
+                // The idle animation starts 1 s later without waiting for the walk to finish.
+                idleAnimationTime = DateTime.Now.AddMilliseconds(1000); // Tiempo estimado del movimiento
             }
         }
         catch (Exception ex)
@@ -1562,8 +1575,7 @@ public class Main : Script
         if (mainGoal == null) return initialPosition;
         
         Prop ball = World.GetClosestProp(goalkeeper.Position, REACTION_DISTANCE, new Model(BALL_MODEL));
-        Vector3 playerForward = Game.Player.Character.ForwardVector;
-        Vector3 goalCenter = mainGoal.Position - (playerForward * -2f);
+        Vector3 goalCenter = initialPosition;
         
         if (ball != null && ball.Exists())
         {
@@ -1953,7 +1965,7 @@ public class Main : Script
     private void PerformDirectionalSave(Prop ball, Vector3 ballDirection, float ballSpeed)
     {
         // Calcular el ángulo relativo entre el portero y la pelota
-        float relativeHeading = (float)System.Math.Atan2(ballDirection.Y, ballDirection.X);
+        float relativeHeading = (float)System.Math.Atan2(-ballDirection.X, ballDirection.Y);
         
         // Ajustar la orientación del portero para diferentes direcciones
         goalkeeper.Heading = relativeHeading * 57.2958f; // Convertir a grados

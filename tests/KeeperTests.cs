@@ -91,4 +91,48 @@ public class KeeperTests : ModTest
         Assert.True(ball.Velocity.Y < -30f, "the ball moves " + ball.Velocity);
         Assert.True(Keeper.BlockPermanentEvents);
     }
+
+    [Fact]
+    public void AKeeperSentBackWalksThenIdles()
+    {
+        StartMod();
+        // Far from his spot with no ball near, he is sent back until within 10 m; 1 s later he idles.
+        Keeper.Position = new Vector3(0f, 28.5f, 0f);
+        Frames(3);
+        Assert.StartsWith("walk straight to (0.00, 17.00, 0.00)", Keeper.Task.ToString());
+        Frames(75);
+        Assert.True(Keeper.Position.Y < 27.5f, "the keeper stands at " + Keeper.Position);
+        Assert.StartsWith("animation mini@triathlon/idle_d loop", Keeper.Task.ToString());
+
+        // Out of his area, he is sent back while a shot goes by; 0.3 s after it he idles.
+        Keeper.Position = new Vector3(-6f, 17f, 0f);
+        Place(8f, 0f, 0f);
+        SpawnBall();
+        Press(Keys.E);
+        for (int i = 0; i < 90 && (Ball.Position.Y < 17f || Ball.Position.DistanceTo(Keeper.Position) < 20f); i++)
+        {
+            Frames(1);
+        }
+        Assert.StartsWith("walk straight to (0.00, 17.00, 0.00)", Keeper.Task.ToString());
+        Frames(18);
+        Assert.StartsWith("animation mini@triathlon/idle_d loop", Keeper.Task.ToString());
+    }
+
+    [Fact]
+    public void FacingSouthAPassAwayFromTheGoalIsNoShotAndOneAtItIsMetAtOnce()
+    {
+        // The goal stands 15 m to the south; its front, and its area, face north toward the player.
+        Place(0f, 0f, 180f);
+        StartMod();
+        Place(0f, -8.5f, 0f);
+        SpawnBall();
+        Press(Keys.E);
+        Assert.False(KeeperSaves(30));
+
+        Place(0f, -3f, 180f);
+        SpawnBall();
+        Frames(30);
+        Press(Keys.E);
+        Assert.True(KeeperSaves(3));
+    }
 }
