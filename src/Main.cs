@@ -1736,7 +1736,7 @@ public class Main : Script
                     (goalkeeper.Position - ball.Position).Normalized);
                 // impactAngle > 0.3 means the ball's velocity points within about 72° of the
                 // keeper.
-                bool isLocatedNearby = impactAngle > 0.3f;
+                bool isHeadingAtKeeper = impactAngle > 0.3f;
 
                 // Ajustar tiempo de animación según la velocidad de la pelota
                 int baseSpecialAnimTime = (int)(300 * (1 - ballSpeed / 100));
@@ -1752,7 +1752,7 @@ public class Main : Script
                 ShowInfoMessage($"Speed: {ballSpeed}, Height: {heightDiff}, AnimTime: {specialAnimTime}", 1000);
                 
                 // Si la pelota viene rápida y directa hacia el portero
-                if (ballSpeed > 1.0f && isLocatedNearby && distance < 10f)
+                if (ballSpeed > 1.0f && isHeadingAtKeeper && distance < 10f)
                 {
                     // A fast, direct ball within 10 m cuts both waits to 70%, e.g. 240 → 168 ms.
                     specialAnimTime = (int)(specialAnimTime * 0.7f);
@@ -1970,10 +1970,10 @@ public class Main : Script
         goalkeeper.Heading = relativeHeading * 57.2958f; // Convertir a grados
         
         // Calcular el factor de alcance en función de la distancia
-        float distanceToGoal = ball.Position.DistanceTo(goalkeeper.Position);
+        float distanceToKeeper = ball.Position.DistanceTo(goalkeeper.Position);
         // The reach grows 0.2 per metre and caps at 2 from 10 m on. Example: 5 m gives 1, so at 20
         // m/s each horizontal component is direction × 3.
-        float reachFactor = System.Math.Min(distanceToGoal * 0.2f, 2.0f);
+        float reachFactor = System.Math.Min(distanceToKeeper * 0.2f, 2.0f);
         
         // Calcular fuerza de la parada basada en la dirección y la velocidad de la pelota
         Vector3 stopForce = new Vector3(
@@ -2011,7 +2011,7 @@ public class Main : Script
         Vector3 depthVector = goalkeeper.Position - mainGoal.Position;
 
         // Vector desde la portería hasta la pelota
-        Vector3 widthVector = ballPosition - mainGoal.Position;
+        Vector3 goalToBall = ballPosition - mainGoal.Position;
 
         // Límite máximo lateral
         float maxLateralDistance = KEEPER_SIDE_FREEDOM / 2;
@@ -2019,7 +2019,7 @@ public class Main : Script
         // Calcular posición con profundidad fija
         float fixedDepthDistance = KEEPER_BASE_DEPTH;
         Vector3 targetPos = mainGoal.Position + 
-            Vector3.Normalize(widthVector) * fixedDepthDistance;
+            Vector3.Normalize(goalToBall) * fixedDepthDistance;
             
         // Verificar distancia lateral
         float lateralOffset = Vector3.Dot(targetPos - mainGoal.Position, 
