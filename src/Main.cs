@@ -792,7 +792,6 @@ public class Main : Script
             Vector3 ballVel = ball.Velocity;
             float ballSpeed = ballVel.Length();
             float keeperToBall = goalkeeper.Position.DistanceTo(ballPos);
-            float playerToBall = Game.Player.Character.Position.DistanceTo(ballPos);
             float distanceToPlayer = Game.Player.Character.Position.DistanceTo(ballPos);
 
             // Determinar si la pelota va hacia la portería
@@ -968,10 +967,6 @@ public class Main : Script
     private void MoveBallWithPlayer(Prop ball)
     {
         Vector3 playerVelocity = Game.Player.Character.Velocity;
-        Vector3 ballVelocity = ball.Velocity;
-        
-        // Sincronizar velocidad de la pelota con el jugador
-        ballVelocity = playerVelocity;
         
         // Rotar la pelota con el movimiento
         float deltaTime = 0.1f;
@@ -980,7 +975,7 @@ public class Main : Script
         ball.Rotation = rotation;
         
         // Aplicar nueva velocidad
-        ball.Velocity = ballVelocity;
+        ball.Velocity = playerVelocity;
     }
 
     /// <summary>
@@ -1574,25 +1569,24 @@ public class Main : Script
         if (mainGoal == null) return initialPosition;
         
         Prop ball = World.GetClosestProp(goalkeeper.Position, REACTION_DISTANCE, new Model(BALL_MODEL));
-        Vector3 goalCenter = initialPosition;
         
         if (ball != null && ball.Exists())
         {
             Vector3 ballPos = ball.Position;
             
             // Movimiento lateral suave en vez de seguimiento agresivo
-            float lateralOffset = (ballPos.X - goalCenter.X) * 0.3f; 
+            float lateralOffset = (ballPos.X - initialPosition.X) * 0.3f; 
             lateralOffset = Math.Max(-3f, Math.Min(3f, lateralOffset));
             
             // Mantener posición base pero con pequeño ajuste lateral
             return new Vector3(
-                goalCenter.X + lateralOffset,
-                goalCenter.Y,
-                goalCenter.Z
+                initialPosition.X + lateralOffset,
+                initialPosition.Y,
+                initialPosition.Z
             );
         }
 
-        return goalCenter;
+        return initialPosition;
     }
 
     private void OnKeyDown(object sender, KeyEventArgs e)
