@@ -28,7 +28,7 @@ public class Main : Script
     private float chargeTime = 0f;
     private bool isCharging = false;
     private bool hasball = false;
-    private Main.Goal mainGoal;
+    private Goal mainGoal;
     private Vector3 initialPosition;
     private bool showZones = false;
 
@@ -125,12 +125,6 @@ public class Main : Script
         
         _menu = new FootballMenu(this);
         Tick += _menu.OnTick;
-
-        createdBalls = new List<Prop>();
-        createdGoalkeepers = new List<Ped>();
-        createdGoals = new List<Prop>();
-        createdBlips = new List<Blip>();
-        previousBallPositions = new List<Vector3>();
     }
 
     private void CleanupResources()
