@@ -336,17 +336,17 @@ public class Main : Script
     /// </summary>
     private bool IsInCriticalZone(Vector3 position)
     {
-        return IsInZone(position, 3f, KEEPER_SIDE_FREEDOM);
+        return IsInZone(position, CRITICAL_ZONE_DEPTH, KEEPER_SIDE_FREEDOM);
     }
 
     private bool IsInReactionZone(Vector3 position)
     {
-        return IsInZone(position, 6f, 9.6f);
+        return IsInZone(position, REACTION_ZONE_DEPTH, 9.6f);
     }
 
     private bool IsInAnticipationZone(Vector3 position)
     {
-        return IsInZone(position, 10f, 12f);
+        return IsInZone(position, ANTICIPATION_ZONE_DEPTH, 12f);
     }
 
     /// <summary>
@@ -640,7 +640,7 @@ public class Main : Script
         float mass = 1.0f;          // Masa del balón en kg
         
         // Predecir hasta 10 pasos o hasta que la pelota toque el suelo
-        for (int i = 0; i < 10; i++)
+        for (int i = 0; i < TRAJECTORY_PREDICTION_STEPS; i++)
         {
             float t = i * timeStep;
             
@@ -798,7 +798,7 @@ public class Main : Script
             bool inAnticipationZone = IsInAnticipationZone(ballPos);
 
             // Condiciones de movimiento
-            bool shouldMove = inMainZone || distanceToPlayer > 12f;
+            bool shouldMove = inMainZone || distanceToPlayer > PLAYER_SAFE_DISTANCE;
             bool shouldApproach = ballSpeed < 1.0f;
             bool isBallMoving = ballSpeed > 1.0f;
 
@@ -1342,7 +1342,7 @@ public class Main : Script
                 }
 
                 // Efecto visual mejorado para la atrapada        
-                if (distance < 2.5f)  // Aumentar distancia de captura para facilitarla
+                if (distance < CATCH_DISTANCE)  // Aumentar distancia de captura para facilitarla
                 {
                     // Verificar cooldown antes de atrapar
                     if (!hasball && (DateTime.Now - lastThrowTime).TotalSeconds > THROW_COOLDOWN)
