@@ -128,7 +128,7 @@ namespace GTA
         internal static long Frames;
         private static readonly HashSet<Keys> justPressed = new HashSet<Keys>();
         private static readonly Stopwatch sinceFrame = Stopwatch.StartNew();
-        // The thread that drives the host, as the game's script thread.
+        // The thread that drives the host, as the game's script thread: the one that last reset it.
         private static Thread scriptThread;
 
         static Host()
@@ -164,7 +164,6 @@ namespace GTA
 
         public static void KeyDown(Keys key)
         {
-            scriptThread = Thread.CurrentThread;
             justPressed.Add(key);
             foreach (Script script in Scripts.ToList())
             {
@@ -174,7 +173,6 @@ namespace GTA
 
         public static void KeyUp(Keys key)
         {
-            scriptThread = Thread.CurrentThread;
             foreach (Script script in Scripts.ToList())
             {
                 script.RaiseKey(false, key);
@@ -186,7 +184,6 @@ namespace GTA
         /// </summary>
         public static void Abort()
         {
-            scriptThread = Thread.CurrentThread;
             foreach (Script script in Scripts.ToList())
             {
                 script.RaiseAborted();
@@ -208,7 +205,6 @@ namespace GTA
         /// </summary>
         public static void Frame()
         {
-            scriptThread = Thread.CurrentThread;
             RunWorld();
             foreach (Script script in Scripts.ToList())
             {
